@@ -18,7 +18,8 @@ namespace VL.Tests
         public UpdaterTests() { Directory.CreateDirectory(Dir); Server.Start(Port); }
         public void Dispose() { Server.Stop(); try { Directory.Delete(Dir, true); } catch { } }
 
-        private static byte[] Big(int seed) { byte[] b = new byte[16 << 20]; new Random(seed).NextBytes(b); return b; }
+        private static readonly byte[] Big = MakeBig();
+        private static byte[] MakeBig() { byte[] b = new byte[16 << 20]; new Random(1).NextBytes(b); return b; }
 
         // Publishes a version made of the given path and content pairs.
         private void Publish(string version, params object[] files)
@@ -35,7 +36,7 @@ namespace VL.Tests
         }
 
         private static readonly byte[] Exe = Encoding.ASCII.GetBytes(new string('x', 20000));
-        private void PublishFirst() { Publish("1", "game.exe", Exe, "data/big.bin", Big(1), "empty.txt", new byte[0], "old.txt", Encoding.ASCII.GetBytes("old")); }
+        private void PublishFirst() { Publish("1", "game.exe", Exe, "data/big.bin", Big, "empty.txt", new byte[0], "old.txt", Encoding.ASCII.GetBytes("old")); }
 
         private Updater Connect()
         {
@@ -61,9 +62,9 @@ namespace VL.Tests
             Assert.True(u.WireBytes < u.Downloaded);
             Assert.True(File.Exists(Path.Combine(Game, ".launcher/state.txt")));
 
-            byte[] b = Big(1), b2 = new byte[b.Length + 5];
-            Buffer.BlockCopy(b, 0, b2, 0, 8 << 20);
-            Buffer.BlockCopy(b, 8 << 20, b2, (8 << 20) + 5, b.Length - (8 << 20));
+            byte[] b2 = new byte[Big.Length + 5];
+            Buffer.BlockCopy(Big, 0, b2, 0, 8 << 20);
+            Buffer.BlockCopy(Big, 8 << 20, b2, (8 << 20) + 5, Big.Length - (8 << 20));
             Publish("2", "game.exe", Exe, "data/big.bin", b2, "empty.txt", new byte[0]);
             u = Connect();
             Assert.True(u.NeedsUpdate());
@@ -137,7 +138,7 @@ namespace VL.Tests
         {
             PublishFirst();
             Directory.CreateDirectory(Path.Combine(Game, "data"));
-            using (FileStream fs = File.Create(Path.Combine(Game, "data/big.bin.vltmp"))) fs.Write(Big(1), 0, 6 << 20);
+            using (FileStream fs = File.Create(Path.Combine(Game, "data/big.bin.vltmp"))) fs.Write(Big, 0, 6 << 20);
             Updater u = Connect();
             long kept = 0;
             foreach (ChunkRef c in u.Latest.Find("data/big.bin").Chunks) { if (kept + c.Size > 6 << 20) break; kept += c.Size; }
