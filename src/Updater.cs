@@ -421,6 +421,9 @@ namespace VL
             int p = 0;
             if (File.Exists(temp))
             {
+                // Done is rolled back to this mark if the scan fails, as the file is then rebuilt
+                // from its start.
+                long mark = Interlocked.Read(ref Done);
                 try
                 {
                     using (FileStream fs = new FileStream(temp, FileMode.Open, FileAccess.Read, FileShare.Read, 1048576, FileOptions.SequentialScan))
@@ -438,7 +441,7 @@ namespace VL
                         }
                     }
                 }
-                catch (IOException) { p = 0; }
+                catch (IOException) { p = 0; Interlocked.Exchange(ref Done, mark); }
                 if (p > 0) Log.Line("Resuming " + f.Path + " at " + Helpers.Size(off[p]));
             }
 
