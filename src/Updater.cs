@@ -389,7 +389,7 @@ namespace VL
                 using (FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 1048576, FileOptions.SequentialScan))
                 {
                     // Chunk sizes must not exceed this 4 MiB buffer, or Read throws.
-                    byte[] b = new byte[4096 * 1024];
+                    byte[] b = new byte[Helpers.MaxChunk];
                     for (int i = 0; i < n && same; i++)
                     {
                         int sz = f.Chunks[i].Size, done = 0, k;
@@ -428,7 +428,7 @@ namespace VL
                 {
                     using (FileStream fs = new FileStream(temp, FileMode.Open, FileAccess.Read, FileShare.Read, 1048576, FileOptions.SequentialScan))
                     {
-                        byte[] b = new byte[4096 * 1024];
+                        byte[] b = new byte[Helpers.MaxChunk];
                         // Only whole chunks from the start whose hashes match are kept. The first
                         // short or mismatched chunk ends the reusable prefix.
                         while (p < n && off[p + 1] <= fs.Length)
